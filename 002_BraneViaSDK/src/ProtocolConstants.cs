@@ -431,6 +431,12 @@ namespace BraneVia.SDK
         Stage2_Hydrating = 4,
         Stage3_Syncing = 5,
         ActiveGameplay = 6,
-        Reconnecting = 7
+        Reconnecting = 7,
+        Offline = LoginPrompt,
+        Queued = InQueue,
+        Connected = ActiveGameplay,
+        RuntimeReady = ActiveGameplay,
+        Error = Disconnected,
+        InstanceDisconnected = Disconnected
     }
 }
