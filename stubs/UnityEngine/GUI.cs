@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI: each frame's calls are recorded with their screen
-// rectangles (after GUI.matrix); a typed click, text and Backspace reach the controls drawn under
-// them, as the player loop's commands give them. Written from the project's callers.
+// rectangles (after GUI.matrix). A frame with a click, typed text or Backspace first runs an input
+// pass, where they reach the controls under the click or with the focus, then the drawing pass.
+// Written from the project's callers.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -98,21 +99,32 @@ namespace UnityEngine
         private static string focusKey;
         private static string focusName = "";
         private static string nextName;
+        private static int caller;
+        private static int controlIndex;
 
         internal static string Escape(string text) => (text ?? "").Replace("\n", "\\n");
 
-        internal static void ResetState()
+        /// <summary>
+        /// Each script's OnGUI starts from the default state; its unnamed keyboard controls are
+        /// told apart by their order in the call, as control ids are.
+        /// </summary>
+        internal static void ResetState(object owner)
         {
             matrix = Matrix4x4.identity;
             color = contentColor = backgroundColor = Color.white;
             enabled = true;
             nextName = null;
+            caller = owner.GetHashCode();
+            controlIndex = 0;
         }
 
+        internal static bool HasInput => click.HasValue || typed.Length > 0 || backspaces > 0;
+
         /// <summary>
-        /// A click that no control took clears the keyboard focus.
+        /// Ends the input pass, which draws nothing: a click that no control took clears the
+        /// keyboard focus.
         /// </summary>
-        internal static void EndFrame()
+        internal static void EndInput()
         {
             if (click.HasValue && !clickUsed)
             {
@@ -122,6 +134,11 @@ namespace UnityEngine
             clickUsed = false;
             typed = "";
             backspaces = 0;
+            drawn.Clear();
+        }
+
+        internal static void EndFrame()
+        {
             lastFrame = drawn;
             drawn = new List<string>();
         }
@@ -180,12 +197,12 @@ namespace UnityEngine
 
         /// <summary>
         /// A click inside focuses the field; the focused field takes this frame's typing.
-        /// Unnamed fields are told apart by where they are drawn.
         /// </summary>
         private static string Field(string kind, Rect position, string text, int maxLength, bool masked)
         {
             Rect screen = ToScreen(position);
-            string key = nextName ?? $"{kind}@{screen.x:F0},{screen.y:F0}";
+            string key = nextName ?? $"{caller}#{controlIndex}";
+            controlIndex++;
             if (TakeClick(screen))
             {
                 focusKey = key;

@@ -303,17 +303,27 @@ namespace UnityEngine
                 }
             }
             Scene.FlushDestroy();
+            if (GUI.HasInput)
+            {
+                RunOnGUI();
+                GUI.EndInput();
+            }
+            RunOnGUI();
+            GUI.EndFrame();
+            Scene.FlushDestroy();
+            InputState.EndFrame();
+        }
+
+        private static void RunOnGUI()
+        {
             foreach (MonoBehaviour mb in Scene.behaviours.ToArray())
             {
                 if (Runnable(mb) && mb.onGUI != null)
                 {
-                    GUI.ResetState();
+                    GUI.ResetState(mb);
                     Scene.Call(mb.onGUI);
                 }
             }
-            GUI.EndFrame();
-            Scene.FlushDestroy();
-            InputState.EndFrame();
         }
 
         public static void RunFrames(int count)
