@@ -82,11 +82,11 @@ namespace UnityEngine
         Collide
     }
 
+    /// <summary>
+    /// The callers only ask whether something was hit.
+    /// </summary>
     public struct RaycastHit
     {
-        public Vector3 point;
-        public float distance;
-        public Collider collider;
     }
 
     public class Collider : Component
@@ -158,37 +158,30 @@ namespace UnityEngine
         {
             hitInfo = default;
             Vector3 dir = direction.normalized;
-            bool hit = false;
+            float[] o = { origin.x, origin.y, origin.z }, d = { dir.x, dir.y, dir.z };
             foreach (BoxCollider box in BoxCollider.Active().Where(b => (layerMask & (1 << b.gameObject.layer)) != 0))
             {
                 box.GetBounds(out Vector3 min, out Vector3 max);
-                // Slab test: the ray's entry is the latest entry over the three axes.
+                float[] lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
+                // Slab test: the ray is inside the box between the latest entry and earliest exit.
                 float near = 0f, far = maxDistance;
-                for (int axis = 0; axis < 3 && near <= far; axis++)
+                for (int axis = 0; axis < 3; axis++)
                 {
-                    float o = axis == 0 ? origin.x : axis == 1 ? origin.y : origin.z;
-                    float d = axis == 0 ? dir.x : axis == 1 ? dir.y : dir.z;
-                    float lo = axis == 0 ? min.x : axis == 1 ? min.y : min.z;
-                    float hi = axis == 0 ? max.x : axis == 1 ? max.y : max.z;
-                    if (Math.Abs(d) < 1e-8f)
+                    if (Math.Abs(d[axis]) < 1e-8f)
                     {
-                        if (o < lo || o > hi)
-                        {
-                            far = -1f;
-                        }
+                        far = o[axis] < lo[axis] || o[axis] > hi[axis] ? -1f : far;
                         continue;
                     }
-                    float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                    float t1 = (lo[axis] - o[axis]) / d[axis], t2 = (hi[axis] - o[axis]) / d[axis];
                     near = Math.Max(near, Math.Min(t1, t2));
                     far = Math.Min(far, Math.Max(t1, t2));
                 }
-                if (near <= far && (!hit || near < hitInfo.distance))
+                if (near <= far)
                 {
-                    hit = true;
-                    hitInfo = new RaycastHit { point = origin + dir * near, distance = near, collider = box };
+                    return true;
                 }
             }
-            return hit;
+            return false;
         }
     }
 }

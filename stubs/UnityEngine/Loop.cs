@@ -287,21 +287,9 @@ namespace UnityEngine
                     Scene.Call(mb.start);
                 }
             }
-            foreach (MonoBehaviour mb in Scene.behaviours.ToArray())
-            {
-                if (Runnable(mb) && mb.started)
-                {
-                    Scene.Call(mb.update);
-                }
-            }
+            RunPhase(mb => mb.update);
             Scene.FlushDestroy();
-            foreach (MonoBehaviour mb in Scene.behaviours.ToArray())
-            {
-                if (Runnable(mb) && mb.started)
-                {
-                    Scene.Call(mb.lateUpdate);
-                }
-            }
+            RunPhase(mb => mb.lateUpdate);
             Scene.FlushDestroy();
             if (GUI.HasInput)
             {
@@ -314,17 +302,25 @@ namespace UnityEngine
             InputState.EndFrame();
         }
 
-        private static void RunOnGUI()
+        /// <summary>
+        /// Runs one message on every started, enabled and active script, in execution order.
+        /// </summary>
+        private static void RunPhase(Func<MonoBehaviour, Action> message)
         {
             foreach (MonoBehaviour mb in Scene.behaviours.ToArray())
             {
-                if (Runnable(mb) && mb.onGUI != null)
+                if (Runnable(mb) && mb.started && message(mb) != null)
                 {
-                    GUI.ResetState(mb);
-                    Scene.Call(mb.onGUI);
+                    Scene.Call(message(mb));
                 }
             }
         }
+
+        private static void RunOnGUI() => RunPhase(mb => mb.onGUI == null ? null : () =>
+        {
+            GUI.ResetState(mb);
+            mb.onGUI();
+        });
 
         public static void RunFrames(int count)
         {
