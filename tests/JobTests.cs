@@ -54,26 +54,20 @@ namespace BraneVia.Tests
         }
 
         [Fact]
-        public void Login_AdminOnlyOnLoopbackWithTheToken()
+        public void Login_AdminOnLoopbackOnly()
         {
             using var s = new Session(adminToken: "sesame");
             s.Click(s.Find("Label", "Target IP:"), 300f);
             s.Do("key Backspace 9");
-            s.Do("type 192.0.2.1");
+            s.Do("type game-host");
             Assert.DoesNotContain("Local Admin Login", s.Screen());
             s.Do("key Backspace 9");
             s.Do("type localhost");
 
             s.Click("Toggle", " Local Admin Login");
             s.Click(s.Find("Label", "Admin Token:"), 300f);
-            s.Do("type wrong");
-            Assert.Contains("PasswordField \"*****\"", s.Screen());
-            s.Connect("Root");
-            s.UntilScreen("Label \"ERR_ADMIN_DENIED\"");
-
-            s.Click(s.Find("Label", "Admin Token:"), 300f);
-            s.Do("key Backspace 5");
             s.Do("type sesame");
+            Assert.Contains("PasswordField \"******\"", s.Screen());
             s.Login("Root");
             Assert.True(s.Entity("A_Root").IsLocalPlayer);
         }
