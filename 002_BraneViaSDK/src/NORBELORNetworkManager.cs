@@ -421,14 +421,15 @@ namespace BraneVia.SDK
         private unsafe void HandleZoneEvent(ProtocolConstants.WireZoneEventPacket22 packet)
         {
             string eid = ReadFixedString(packet.eid, ProtocolConstants.EID_BYTE_LENGTH);
-            if (!eidToNetIdLookup.TryGetValue(eid, out ushort netId) || GetIdentityByNetId(netId) == null)
+            NORBELORNetworkIdentity identity = eidToNetIdLookup.TryGetValue(eid, out ushort netId) ? GetIdentityByNetId(netId) : null;
+            if (identity == null)
             {
                 return;
             }
             // Zone ids count row by row over gridCols columns; the anchor is the zone's lower corner.
             int cols = Math.Max(1, EngineConfig.gridCols);
             float size = EngineConfig.zoneSize;
-            GetIdentityByNetId(netId).SetZoneAnchor(packet.zoneId % cols * size, packet.zoneId / cols * size, size, packet.subType);
+            identity.SetZoneAnchor(packet.zoneId % cols * size, packet.zoneId / cols * size, size, packet.subType);
         }
 
         private void HandleVitals(ReadOnlySpan<byte> data)
