@@ -164,7 +164,7 @@ namespace UnityEngine.Profiling
         public static long GetTotalAllocatedMemoryLong() => Environment.WorkingSet;
         public static long GetTotalReservedMemoryLong() => System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
-        public static long GetMonoHeapSizeLong() => Math.Max(GC.GetGCMemoryInfo().HeapSizeBytes, GC.GetTotalMemory(false));
+        public static long GetMonoHeapSizeLong() => Math.Max(GC.GetGCMemoryInfo().HeapSizeBytes, GetMonoUsedSizeLong());
         public static long GetAllocatedMemoryForGraphicsDriver() => 0L;
     }
 }
