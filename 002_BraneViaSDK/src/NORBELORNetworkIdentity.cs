@@ -10,7 +10,7 @@ namespace BraneVia.SDK
     [DefaultExecutionOrder(0)]
     public class NORBELORNetworkIdentity : MonoBehaviour
     {
-        [Header("Identity Details")]
+        [field: Header("Identity Details")]
         public string EID { get; private set; }
         public ushort NetID { get; private set; }
         public bool IsLocalPlayer { get; private set; }
@@ -33,7 +33,7 @@ namespace BraneVia.SDK
         private float serverClockOffset = 0f;
         private const float SERVER_BASE_TICK_DT = 0.033333333f;
 
-        [Header("Zone Anchors")]
+        [field: Header("Zone Anchors")]
         public float ZoneOriginX { get; private set; } = 0f;
         public float ZoneOriginY { get; private set; } = 0f;
         public int CurrentZoneID { get; private set; } = -1;
@@ -411,10 +411,10 @@ namespace BraneVia.SDK
             if (snapCount > 0)
             {
                 int stabilityLatestIdx = (snapWriteIndex - 1 + 8) % 8;
-                // Changes under 0.3 degrees reuse the previous rotation to avoid visible heading
-                // jitter.
+                // Yaw changes under 0.3 degrees reuse the previous heading to avoid visible heading
+                // jitter; pitch and roll still take the new sample.
                 if (Mathf.Abs(Mathf.DeltaAngle(snapshotBuffer[stabilityLatestIdx].Rotation.eulerAngles.y, normalizedYaw)) < 0.3f)
-                    finalRotation = snapshotBuffer[stabilityLatestIdx].Rotation;
+                    finalRotation = Quaternion.Euler(pitch, snapshotBuffer[stabilityLatestIdx].Rotation.eulerAngles.y, roll);
             }
             snapshotBuffer[snapWriteIndex] = new NetworkSnapshot { ClientTimestamp = calculatedStamp, Position = authoritativePos, Rotation = finalRotation };
             snapWriteIndex = (snapWriteIndex + 1) % 8;

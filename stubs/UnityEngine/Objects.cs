@@ -354,7 +354,7 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.All)]
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
     {
         public HeaderAttribute(string header) { }
