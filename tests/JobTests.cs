@@ -190,6 +190,12 @@ namespace BraneVia.Tests
             s.UntilScreen("Nameplate \"Bob\\nHP: 100 | [Zone: 28]\\nRes1: 100 | Res2: 50\" at (960, 681) scale 1.00");
             s.AssertMatch("Nameplate \"Eve\\\\nHP: 100 .* scale 0\\.5[0-9]");
 
+            // Hidden and shown again, Eve's proxy gets its label back.
+            s.Entity("P_Eve").gameObject.SetActive(false);
+            s.Until(() => !s.Screen().Contains("Nameplate \"Eve"), what: "Eve's label to hide");
+            s.Entity("P_Eve").gameObject.SetActive(true);
+            s.UntilScreen("Nameplate \"Eve\\nHP: 100");
+
             // 70 m away, Eve's label goes back to the pool.
             peer.SendTelemetry(262f, 180f, 500f);
             s.Until(() => !s.Screen().Contains("Nameplate \"Eve"), what: "Eve's label to be culled");
@@ -338,6 +344,11 @@ namespace BraneVia.Tests
             Assert.Equal(1f, camera.position.y, 3);
             Assert.Equal(before, player.position);
             s.Do("key C");
+            Assert.False(spectator.IsFlyingMode || NORBELOREngineAPI.IsInputSuspended);
+
+            // A new target while flying ends the flight and gives the controls back.
+            s.Do("key C");
+            spectator.SetTargetPlayer(player);
             Assert.False(spectator.IsFlyingMode || NORBELOREngineAPI.IsInputSuspended);
         }
 

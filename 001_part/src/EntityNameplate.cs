@@ -53,6 +53,7 @@ public class EntityNameplate : MonoBehaviour
     private NORBELORNetworkIdentity cachedIdentity;
     private Transform visualAnchor;
     private bool isInitialized;
+    private bool hasBeenSetUp;
     private bool isPlayer;
     private bool isSubscribedToVitals;
 
@@ -115,6 +116,7 @@ public class EntityNameplate : MonoBehaviour
         // Must run after isPlayer is set, since it subscribes or unsubscribes based on it.
         UpdateVitalsSubscription();
         isInitialized = true;
+        hasBeenSetUp = true;
 
         textDirty = true;
         if (pooledUI != null) RefreshText();
@@ -143,6 +145,8 @@ public class EntityNameplate : MonoBehaviour
         }
 
         UpdateVitalsSubscription();
+        // A nameplate set up before it was disabled shows its label again.
+        isInitialized = hasBeenSetUp;
     }
 
     private void OnDisable()

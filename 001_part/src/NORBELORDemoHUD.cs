@@ -199,7 +199,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
     private GUIStyle bugTextAreaStyle;
 
     // Static payload scratch (INV-4.01.15)
-    private readonly byte[] bugTxBuffer = new byte[2560];
+    private byte[] bugTxBuffer = new byte[2560];
 
     // Zero-Alloc GUIContents
     private readonly GUIContent gcBugBtn      = new GUIContent("REPORT BUG [F8]");
@@ -565,9 +565,11 @@ public class NORBELORDemoHUD : MonoBehaviour {
         // JsonUtility serializes only public fields of a [Serializable] type, so the field names
         // of BugReportPayload are the JSON keys.
         string json = JsonUtility.ToJson(report);
-        // INV-4.01.15: static buffer, zero per-frame allocation
-        int jsonLen = Math.Min(json.Length, bugTxBuffer.Length);
-        int bytesLen = Encoding.UTF8.GetBytes(json, 0, jsonLen, bugTxBuffer, 0);
+        // INV-4.01.15: static buffer, zero per-frame allocation; grown only for a report that
+        // does not fit, so the JSON is never cut.
+        int jsonBytes = Encoding.UTF8.GetByteCount(json);
+        if (jsonBytes > bugTxBuffer.Length) bugTxBuffer = new byte[jsonBytes];
+        int bytesLen = Encoding.UTF8.GetBytes(json, 0, json.Length, bugTxBuffer, 0);
         // Pre-increment makes the first bug request id 1, matching the consumer's seed of 0.
         NORBELOREngineAPI.SendGameEvent(SERVICE_BUG_REPORT, SUB_BUG_SUBMIT, ++bugRequestId,
             new ReadOnlySpan<byte>(bugTxBuffer, 0, bytesLen));

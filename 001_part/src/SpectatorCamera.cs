@@ -149,7 +149,11 @@ public class SpectatorCamera : MonoBehaviour
             targetFollowAnchor = ctrl.VisualPivot;
         }
 
-        // A new target always leaves flight mode without restoring IsInputSuspended.
+        // A new target always leaves flight mode, restoring the input that flight suspended.
+        if (isFlyingMode)
+        {
+            NORBELOREngineAPI.IsInputSuspended = false;
+        }
         isFlyingMode = false;
         wasMouseDragging = false;
         SyncWorldBoundariesFromConfig();
