@@ -411,10 +411,11 @@ namespace BraneVia.SDK
             if (snapCount > 0)
             {
                 int stabilityLatestIdx = (snapWriteIndex - 1 + 8) % 8;
+                float previousYaw = snapshotBuffer[stabilityLatestIdx].Rotation.eulerAngles.y;
                 // Yaw changes under 0.3 degrees reuse the previous heading to avoid visible heading
                 // jitter; pitch and roll still take the new sample.
-                if (Mathf.Abs(Mathf.DeltaAngle(snapshotBuffer[stabilityLatestIdx].Rotation.eulerAngles.y, normalizedYaw)) < 0.3f)
-                    finalRotation = Quaternion.Euler(pitch, snapshotBuffer[stabilityLatestIdx].Rotation.eulerAngles.y, roll);
+                if (Mathf.Abs(Mathf.DeltaAngle(previousYaw, normalizedYaw)) < 0.3f)
+                    finalRotation = Quaternion.Euler(pitch, previousYaw, roll);
             }
             snapshotBuffer[snapWriteIndex] = new NetworkSnapshot { ClientTimestamp = calculatedStamp, Position = authoritativePos, Rotation = finalRotation };
             snapWriteIndex = (snapWriteIndex + 1) % 8;
