@@ -174,7 +174,7 @@ namespace BraneVia.Tests
         public void SendChat(byte sub, string text)
         {
             byte[] payload = Encoding.UTF8.GetBytes(text);
-            var header = new PC.WireGameEventHeader { opcode = PC.OP_GAME_EVENT, payloadLen = (ushort)(4 + payload.Length), serviceId = 0x01, subOpcode = sub };
+            var header = new PC.WireGameEventHeader { opcode = PC.OP_GAME_EVENT, payloadLen = (ushort)(PC.SIDECAR_CLIENT_HEADER_SIZE + payload.Length), serviceId = 0x01, subOpcode = sub };
             byte[] data = new byte[PC.GAME_EVENT_WIRE_HEADER_SIZE + payload.Length];
             MemoryMarshal.Write(data, in header);
             payload.CopyTo(data, PC.GAME_EVENT_WIRE_HEADER_SIZE);
@@ -184,7 +184,7 @@ namespace BraneVia.Tests
         private void Read()
         {
             var buffer = new List<byte>();
-            byte[] chunk = new byte[65536];
+            byte[] chunk = new byte[PC.STREAM_READ_ARRAY_SIZE];
             try
             {
                 int n;

@@ -507,7 +507,7 @@ namespace BraneVia.SDK
             ProtocolConstants.WireGameEventHeader header = new ProtocolConstants.WireGameEventHeader
             {
                 opcode = ProtocolConstants.OP_GAME_EVENT,
-                payloadLen = (ushort)(4 + payload.Length),
+                payloadLen = (ushort)(ProtocolConstants.SIDECAR_CLIENT_HEADER_SIZE + payload.Length),
                 serviceId = serviceId,
                 subOpcode = subOpcode,
                 requestId = requestId

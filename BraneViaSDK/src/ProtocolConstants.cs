@@ -355,14 +355,14 @@ namespace BraneVia.SDK
             // stride or packet size. Changing any value, the order, or the separators changes the
             // signature.
             string signingSchema =
-                $"{ProtocolConstants.OP_BROADCAST:X2}:7:{ProtocolConstants.BROADCAST_STRIDE_SIZE}|" +
+                $"{ProtocolConstants.OP_BROADCAST:X2}:{ProtocolConstants.BROADCAST_HEADER_SIZE}:{ProtocolConstants.BROADCAST_STRIDE_SIZE}|" +
                 $"{ProtocolConstants.OP_SET_POS:X2}:{ProtocolConstants.SET_POS_PACKET_SIZE}|" +
-                $"{ProtocolConstants.OP_BUNDLE:X2}:3:{ProtocolConstants.BUNDLE_STRIDE_SIZE}|" +
+                $"{ProtocolConstants.OP_BUNDLE:X2}:{ProtocolConstants.BUNDLE_HEADER_SIZE}:{ProtocolConstants.BUNDLE_STRIDE_SIZE}|" +
                 $"{ProtocolConstants.OP_REMOVE:X2}:{ProtocolConstants.REMOVE_PACKET_SIZE}|" +
                 $"{ProtocolConstants.OP_ZONE_EVENT:X2}:{ProtocolConstants.EVENT_PACKET_SIZE}|" +
-                $"{ProtocolConstants.OP_FLASH_DAMAGE:X2}:3:{ProtocolConstants.FLASH_STRIDE_SIZE}|" +
-                $"{ProtocolConstants.OP_VITALS:X2}:3:{ProtocolConstants.VITALS_STRIDE_SIZE}|" +
-                $"{ProtocolConstants.OP_MAP_GEOMETRY:X2}:5:{ProtocolConstants.MAP_GEOMETRY_STRIDE_SIZE}:{ProtocolConstants.MAP_GEOMETRY_INGRESS_SIZE}|" +
+                $"{ProtocolConstants.OP_FLASH_DAMAGE:X2}:{ProtocolConstants.FLASH_HEADER_SIZE}:{ProtocolConstants.FLASH_STRIDE_SIZE}|" +
+                $"{ProtocolConstants.OP_VITALS:X2}:{ProtocolConstants.VITALS_HEADER_SIZE}:{ProtocolConstants.VITALS_STRIDE_SIZE}|" +
+                $"{ProtocolConstants.OP_MAP_GEOMETRY:X2}:{ProtocolConstants.MAP_GEOMETRY_HEADER_SIZE}:{ProtocolConstants.MAP_GEOMETRY_STRIDE_SIZE}:{ProtocolConstants.MAP_GEOMETRY_INGRESS_SIZE}|" +
                 $"{ProtocolConstants.OP_PING:X2}:{ProtocolConstants.PING_PACKET_SIZE}|" +
                 $"{ProtocolConstants.OP_CLIENT_ACTION:X2}:{ProtocolConstants.CLIENT_ACTION_PACKET_SIZE}|" +
                 $"{ProtocolConstants.OP_GAME_EVENT:X2}:{ProtocolConstants.GAME_EVENT_HEADER_SIZE}:{ProtocolConstants.GAME_EVENT_WIRE_HEADER_SIZE}|" +

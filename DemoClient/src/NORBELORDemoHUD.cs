@@ -118,7 +118,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
     private const byte SUB_CHAT_WHISPER = 0x03;
     private const byte SUB_CHAT_SYSTEM = 0x04;
 
-    private byte selectedChatSubOpcode = 0x01;
+    private byte selectedChatSubOpcode = SUB_CHAT_GLOBAL;
     private string chatInputText = "";
     private string whisperTargetText = "";
     private readonly GUIContent gcWhisperTo = new GUIContent("To:");
@@ -360,7 +360,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
             return;
         }
         // Status 7 means the chat service is offline and is handled before the payload is decoded.
-        if (statusCode == 7) { // Service offline
+        if (statusCode == (byte)ProtocolConstants.SidecarStatusCode.ServiceOffline) {
             AppendChatLine("[SIDECAR] Chat Service (0x01) is OFFLINE.", CHAT_COLOR_ERROR);
             return;
         }
@@ -461,7 +461,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
 
     // --- Bug Report Reply Handler (frozen status-code contract) ---
     private void HandleBugReportReply(byte statusCode, ReadOnlySpan<byte> payload) {
-        if (statusCode == 7) { // Service offline
+        if (statusCode == (byte)ProtocolConstants.SidecarStatusCode.ServiceOffline) {
             gcBugStatus.text = "Bug Report Service (0x08) is OFFLINE.";
             bugStatusColor = CHAT_COLOR_ERROR;
             return;
