@@ -59,7 +59,7 @@ namespace BraneVia.SDK
         private int snapWriteIndex;
         private int snapCount;
         private bool hasReceivedFirstTransform = false;
-        private const float EXPECTED_TICK_RATE = 0.06666667f;
+        private const float EXPECTED_TICK_INTERVAL = 0.06666667f;
         private const float MIN_BUFFER_FLOOR_SECONDS = 0.133f;
 
         private Animator cachedAnimator;
@@ -295,7 +295,7 @@ namespace BraneVia.SDK
             lastPacketTime = Time.time;
             hasServerTick = false; renderClock = Time.time - MIN_BUFFER_FLOOR_SECONDS; renderClockInitialized = false;
             snapCount = 0; snapWriteIndex = 0;
-            snapshotBuffer[0] = new NetworkSnapshot { ClientTimestamp = Time.time - EXPECTED_TICK_RATE, Position = newWorldPos, Rotation = transform.rotation };
+            snapshotBuffer[0] = new NetworkSnapshot { ClientTimestamp = Time.time - EXPECTED_TICK_INTERVAL, Position = newWorldPos, Rotation = transform.rotation };
             snapshotBuffer[1] = new NetworkSnapshot { ClientTimestamp = Time.time, Position = newWorldPos, Rotation = transform.rotation };
             snapWriteIndex = 2; snapCount = 2;
             hasReceivedFirstTransform = true;
@@ -340,7 +340,7 @@ namespace BraneVia.SDK
                         int initLatestIdx = (snapWriteIndex - 1 + 8) % 8;
                         // The first ticked packet rebases the previous sample one expected
                         // interval before it so the pair stays in time order.
-                        snapshotBuffer[initLatestIdx].ClientTimestamp = calculatedStamp - EXPECTED_TICK_RATE;
+                        snapshotBuffer[initLatestIdx].ClientTimestamp = calculatedStamp - EXPECTED_TICK_INTERVAL;
                     }
                 }
                 else
@@ -370,7 +370,7 @@ namespace BraneVia.SDK
 
                             snapshotBuffer[0] = new NetworkSnapshot
                             {
-                                ClientTimestamp = calculatedStamp - EXPECTED_TICK_RATE,
+                                ClientTimestamp = calculatedStamp - EXPECTED_TICK_INTERVAL,
                                 Position = drReferencePosition,
                                 Rotation = lastRot
                             };
@@ -398,7 +398,7 @@ namespace BraneVia.SDK
             {
                 // Untimed packets are spaced at least one expected interval apart, so bursts do
                 // not stack on one timestamp.
-                calculatedStamp = Mathf.Max(lastPacketTime + EXPECTED_TICK_RATE, clientArrivalTime);
+                calculatedStamp = Mathf.Max(lastPacketTime + EXPECTED_TICK_INTERVAL, clientArrivalTime);
             }
 
             lastPacketTime = calculatedStamp;

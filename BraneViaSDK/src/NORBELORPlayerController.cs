@@ -29,7 +29,7 @@ namespace BraneVia.SDK
         private float verticalVelocity;
         private float telemetryAccumulator;
         private float currentStepSpeed = 0f;
-        private bool wasRightClicking = false;
+        private bool wasMouseDragging = false;
         private bool hasReceivedInitialServerPos = false;
         private Transform visualPivot;
         private Vector3 lastDispatchedPos;
@@ -223,11 +223,11 @@ namespace BraneVia.SDK
             if (NORBELOREngineAPI.IsInputSuspended)
             {
                 // Yield left cursor mouse locking rights instantly to chat/overlays
-                if (wasRightClicking)
+                if (wasMouseDragging)
                 {
                     Cursor.lockState = CursorLockMode.None;
                     Cursor.visible = true;
-                    wasRightClicking = false;
+                    wasMouseDragging = false;
                 }
             }
             else
@@ -259,18 +259,18 @@ namespace BraneVia.SDK
             // Re-lock mouse on ANY CLICK inside viewport, even with right-click held
             if ((mouse.rightButton.isPressed || mouse.leftButton.isPressed))
             {
-                if (!wasRightClicking)
+                if (!wasMouseDragging)
                 {
                     Cursor.lockState = CursorLockMode.Locked;
                     Cursor.visible = false;
-                    wasRightClicking = true;
+                    wasMouseDragging = true;
                 }
             }
-            else if (wasRightClicking)
+            else if (wasMouseDragging)
             {
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
-                wasRightClicking = false;
+                wasMouseDragging = false;
             }
         }
 

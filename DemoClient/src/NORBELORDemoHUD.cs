@@ -500,10 +500,10 @@ public class NORBELORDemoHUD : MonoBehaviour {
         float pivotOffset = (mgr != null && mgr.EngineConfig != null) ? mgr.EngineConfig.playerPivotOffset : 0f;
         float zAxisBias = (mgr != null && mgr.EngineConfig != null) ? mgr.EngineConfig.zAxisBias : 500f;
 
-        // Canonical server-space mapping (2D ESM top-down): srvX = x, srvZ = worldMaxZ - z, renderTop = y + zAxisBias - pivotOffset
+        // Canonical server-space mapping (2D ESM top-down): srvX = x, srvY = worldMaxZ - z, srvZ = y + zAxisBias - pivotOffset
         float srvX = pos.x;
-        float srvZ = worldMaxZ - pos.z;
-        float renderTop = pos.y + zAxisBias - pivotOffset;
+        float srvY = worldMaxZ - pos.z;
+        float srvZ = pos.y + zAxisBias - pivotOffset;
 
         // Local identity may not have been cached at spawn time, so it is fetched lazily here.
         // With no player at all, zone and epoch report -1.
@@ -540,7 +540,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
             cat = BUG_CATEGORIES[selectedBugCatIndex],
             desc = (desc.Length > 500) ? desc.Substring(0, 500) : desc,
             pos = $"{pos.x:F1},{pos.y:F1},{pos.z:F1}",
-            srv_pos = $"{srvX:F1},{srvZ:F1},{renderTop:F1}",
+            srv_pos = $"{srvX:F1},{srvY:F1},{srvZ:F1}",
             zone = zone,
             epoch = epoch,
             yaw = (float)Math.Round(yaw, 1),
@@ -814,13 +814,13 @@ public class NORBELORDemoHUD : MonoBehaviour {
         // Map z_server = unityPos.y + zAxisBias - playerPivotOffset
         int srvX = uX; // Unity X is identical to Server X
         // Server Y is worldMaxZ minus Unity Z. Example: 4096 - 96 = 4000 gives 40000 tenths and
-        // shows "Y:4000.0". The last-value fields reuse the sY/sZ slots by display row.
-        int srvZ = Mathf.RoundToInt((worldMaxZ - unityPos.z) * 10f);
-        int srvY = Mathf.RoundToInt((unityPos.y + zAxisBias - pivotOffset) * 10f);
+        // shows "Y:4000.0".
+        int srvY = Mathf.RoundToInt((worldMaxZ - unityPos.z) * 10f);
+        int srvZ = Mathf.RoundToInt((unityPos.y + zAxisBias - pivotOffset) * 10f);
 
         if (srvX != lastSX) { lastSX = srvX; gcValSX.text = $"X:{srvX * 0.1f:F1}"; }
-        if (srvZ != lastSY) { lastSY = srvZ; gcValSY.text = $"Y:{srvZ * 0.1f:F1}"; }
-        if (srvY != lastSZ) { lastSZ = srvY; gcValSZ.text = $"Z:{srvY * 0.1f:F1}"; }
+        if (srvY != lastSY) { lastSY = srvY; gcValSY.text = $"Y:{srvY * 0.1f:F1}"; }
+        if (srvZ != lastSZ) { lastSZ = srvZ; gcValSZ.text = $"Z:{srvZ * 0.1f:F1}"; }
 
         // 3. Active Kinematics
         int yawInt = Mathf.RoundToInt(player.GetCurrentYaw() * 10f);
