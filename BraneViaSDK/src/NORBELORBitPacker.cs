@@ -90,14 +90,14 @@ namespace BraneVia.SDK
             zoneEpoch = (byte)((high >> 62) & 0x03);
 
             // There is no half-step bias here, unlike the 64-bit path, so 0 decodes to exactly 0.
-            localX = (float)xBits * INV_1048575 * 1024.0f;
-            localY = (float)yBits * INV_1048575 * 1024.0f;
-            serverZ = (float)zBits * INV_65535 * 1000.0f;
-            yaw = (float)yawBits * INV_16383 * 360.0f;
+            localX = xBits * INV_1048575 * 1024.0f;
+            localY = yBits * INV_1048575 * 1024.0f;
+            serverZ = zBits * INV_65535 * 1000.0f;
+            yaw = yawBits * INV_16383 * 360.0f;
             // Pitch is centred: 0 gives -90 and 4095 gives +90.
-            pitch = (float)pitchBits * INV_4095 * 180.0f - 90.0f;
+            pitch = pitchBits * INV_4095 * 180.0f - 90.0f;
             // Roll is centred: 0 gives -180 and 4095 gives +180.
-            roll = (float)rollBits * INV_4095 * 360.0f - 180.0f;
+            roll = rollBits * INV_4095 * 360.0f - 180.0f;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]

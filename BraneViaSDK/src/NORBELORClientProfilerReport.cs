@@ -238,8 +238,7 @@ namespace BraneVia.SDK
         /// </summary>
         private static int GetSafeGcCount(int generation)
         {
-            int maxGen = GC.MaxGeneration;
-            if (generation > maxGen) return 0;
+            if (generation > GC.MaxGeneration) return 0;
             return GC.CollectionCount(generation);
         }
 

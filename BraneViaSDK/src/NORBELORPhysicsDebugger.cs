@@ -28,7 +28,7 @@ namespace BraneVia.SDK
 
             // Also removes the player's own layer so the rays do not hit the player's own
             // collider. This is applied once in Awake, so a later layer change is not picked up.
-            environmentLayerMask = (LayerMask)(environmentLayerMask.value & ~(1 << gameObject.layer));
+            environmentLayerMask = environmentLayerMask.value & ~(1 << gameObject.layer);
         }
 
         private void OnEnable()
