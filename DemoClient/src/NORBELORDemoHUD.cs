@@ -125,7 +125,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
     private readonly byte[] chatTxBuffer = new byte[512];
 
     // Fixed-capacity chat log: 8 lines × ~78 bytes → ~640 B static (no amortization, no allocations).
-    // Color rides alongside each line (Inspector colors are frozen at edit-time — spec non-negotiable).
+    // Color rides alongside each line (Inspector colors are frozen at edit-time).
     private const int MAX_CHAT_LINES = 8;
     private readonly GUIContent[] chatHistoryLines = new GUIContent[MAX_CHAT_LINES];
     private readonly Color[] chatHistoryColors = new Color[MAX_CHAT_LINES];
@@ -198,7 +198,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
     private ushort bugRequestId = 0; // monotonic, seed=0 on consumer side
     private GUIStyle bugTextAreaStyle;
 
-    // Static payload scratch (INV-4.01.15)
+    // Static payload scratch
     private byte[] bugTxBuffer = new byte[2560];
 
     // Zero-Alloc GUIContents
@@ -565,7 +565,7 @@ public class NORBELORDemoHUD : MonoBehaviour {
         // JsonUtility serializes only public fields of a [Serializable] type, so the field names
         // of BugReportPayload are the JSON keys.
         string json = JsonUtility.ToJson(report);
-        // INV-4.01.15: static buffer, zero per-frame allocation; grown only for a report that
+        // Static buffer, zero per-frame allocation; grown only for a report that
         // does not fit, so the JSON is never cut.
         int jsonBytes = Encoding.UTF8.GetByteCount(json);
         if (jsonBytes > bugTxBuffer.Length) bugTxBuffer = new byte[jsonBytes];
