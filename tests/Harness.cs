@@ -199,7 +199,7 @@ namespace BraneVia.Tests
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
             }
         }
